@@ -12,6 +12,7 @@ namespace DatabaseRepositorymy
 		{
 			// Registers the DRepository type for Domain.DomainEntity under each repository
 			// interface, with one instance per context.
+			NGS.DatabasePersistence.Postgres.QueryGeneration.QueryExecutor.RegisterSource(typeof(Domain.DomainEntity), "\"my\".\"D_entity\"");
 			factory.RegisterType(typeof(DRepository));
 
 			factory.RegisterType(typeof(DRepository), typeof(NGS.DomainPatterns.IQueryableRepository<Domain.DomainEntity>), InstanceScope.Context);
@@ -29,6 +30,7 @@ namespace DatabaseRepositorymy
 			factory.RegisterType(typeof(DRepository), typeof(NGS.DomainPatterns.IPersistableRepository<Domain.DomainEntity>), InstanceScope.Context);
 
 			factory.RegisterType(typeof(DRepository), typeof(NGS.DomainPatterns.IAggregateRootRepository<Domain.DomainEntity>), InstanceScope.Context);	
+			factory.RegisterType(typeof(WeakCache<Domain.DomainEntity>), typeof(IDataCache<Domain.DomainEntity>), InstanceScope.Context);
 		}
 	}
 }

@@ -24,6 +24,7 @@ internal static class RegisterC
 {
 		public static void Register(NGS.Extensibility.IObjectFactory factory)
 		{
+			NGS.DatabasePersistence.Postgres.QueryGeneration.QueryExecutor.RegisterSource(typeof(Domain.SimpleEntity), "\"my\".\"C_entity\"");
 			//Add IQueryableRepository<SimpleEntity>
 			NGS.Extensibility.ObjectFactoryHelper.RegisterType(factory, typeof(CRepository));
 			// Context scope gives each context one shared instance per registered interface.

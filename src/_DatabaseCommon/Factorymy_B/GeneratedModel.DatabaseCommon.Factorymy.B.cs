@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using NGS.DomainPatterns;
 using NGS.DatabasePersistence.Postgres.Converters;
+using ValueTuple = NGS.DatabasePersistence.Postgres.Converters.ValueTuple;
 using System.Data;
 using System.IO;
 

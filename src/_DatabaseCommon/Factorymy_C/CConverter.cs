@@ -3,6 +3,7 @@ using System;
 using NGS.DomainPatterns;
 using NGS;
 using NGS.DatabasePersistence.Postgres.Converters;
+using ValueTuple = NGS.DatabasePersistence.Postgres.Converters.ValueTuple;
 using Domain;
 using System.Data;
 using System.Linq;

@@ -125,13 +125,12 @@ namespace DatabaseRepositorymy
 				if(!done)
 				{
 				var queryable = Query<TCondition>(specification);
-				// Negative or null limit and offset are ignored. Take is applied before Skip, so
-				// limit 10 with offset 5 yields at most five rows, the sixth to tenth of the first
-				// ten.
-				if(limit.HasValue && limit.Value >= 0)
-					queryable = queryable.Take(limit.Value);
+				// Negative or null limit and offset are ignored. Skip is applied before Take, so
+				// limit 10 with offset 5 yields the sixth to fifteenth rows.
 				if(offset.HasValue && offset.Value >= 0)
 					queryable = queryable.Skip(offset.Value);
+				if(limit.HasValue && limit.Value >= 0)
+					queryable = queryable.Take(limit.Value);
 
 					result.AddRange(queryable);
 				}

@@ -83,13 +83,12 @@ namespace DatabaseRepositorymy
 
             if (found == false) {
         	    var query = Query(specification);
-                // Take runs before Skip, so with limit 10 and offset 5 the result is rows 6 to 10
-                // of the first ten (five rows), not rows 6 to 15.
-                if (limit.HasValue && limit.Value >= 0)  {
-                    query = query.Take(limit.Value);
-                }
+                // Skip runs before Take, so with limit 10 and offset 5 the result is rows 6 to 15.
                 if (offset.HasValue && offset.Value >= 0) {
                     query = query.Skip(offset.Value);
+                }
+                if (limit.HasValue && limit.Value >= 0)  {
+                    query = query.Take(limit.Value);
                 }
                 resultList.AddRange(query);
             }

@@ -4,7 +4,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 . sql/db.sh
 db_up
-if [ -z "$(psql -h /var/run/postgresql -XAtqc "SELECT 1 FROM pg_database WHERE datname = 'program'" postgres)" ]; then
+if ! psql -h /var/run/postgresql -d program -Xqc '' 2>/dev/null; then
 	db_create program >&2
 fi
 exec dotnet run --project example -- "$@"

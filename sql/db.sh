@@ -8,9 +8,8 @@ db_up() {
 	if ! pg_lsclusters -h 15 main | grep -q online; then
 		as_postgres pg_ctlcluster 15 main start
 	fi
-	local user; user=$(id -un)
-	if [ -z "$(as_postgres psql -XAtqc "SELECT 1 FROM pg_roles WHERE rolname = '$user'")" ]; then
-		as_postgres createuser --createdb "$user"
+	if ! psql -h /var/run/postgresql -d postgres -Xqc '' 2>/dev/null; then
+		as_postgres createuser --createdb "$(id -un)"
 	fi
 }
 

@@ -148,6 +148,8 @@ namespace Tests
 			Assert.True(Equal(loaded, clone));
 			change(clone);
 			Assert.False(Equal(loaded, clone));
+			var renamed = JsonConvert.DeserializeObject<T>(Db.Json(loaded).Replace("\"URI\":\"" + loaded.URI + "\"", "\"URI\":\"renamed\""));
+			Assert.False(((IEntity)loaded).Equals((IEntity)renamed));
 		}
 
 		static bool Equal<T>(T item, T other)

@@ -429,13 +429,12 @@ namespace Domain
 
 		#region IEquatable
 	    /// <summary>
-	    /// Entity equality here is by ID alone, while GetHashCode uses URI; two objects with equal
-	    /// IDs but different URIs compare equal yet hash differently.
+	    /// Entity equality is by URI, as GetHashCode is.
 	    /// </summary>
 	    bool IEquatable<DP.IEntity>.Equals (DP.IEntity obj)
 		{
 			var e = obj as LinkedEntity;
-			return e != null && e.ID == ID;
+			return e != null && e.URI == URI;
 		}
 		#endregion
 
@@ -616,12 +615,12 @@ namespace Domain
 
 		#region IEquatable
 	    /// <summary>
-	    /// Equality by ID alone, while the hash uses URI, as in LinkedEntity.
+	    /// Equality by URI, as the hash is, as in LinkedEntity.
 	    /// </summary>
 	    bool IEquatable<DP.IEntity>.Equals (DP.IEntity obj)
 		{
 			var e = obj as SimpleEntity;
-			return e != null && e.ID == ID;
+			return e != null && e.URI == URI;
 		}
 		#endregion
 

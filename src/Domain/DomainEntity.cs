@@ -147,14 +147,13 @@ public int ID
         }
         bool IEquatable<IEntity>.Equals(IEntity obj)
         {
-            // Comparison through IEntity uses only the ID. Two instances with the same ID but
-            // different URIs count as equal here.
+            // Comparison through IEntity uses the URI, as GetHashCode does.
             var asModel = obj as DomainEntity;
             if (asModel == null)
             {
                 return false;
             }
-            if (asModel.ID != this.ID)
+            if (asModel.URI != this.URI)
             {
                 return false;
             }

@@ -46,12 +46,10 @@ namespace Domain {
 		}
 		bool IEquatable<IEntity>.Equals(IEntity obj) {
 			var item = obj as EntityA;
-			// This interface equality compares only ID, and ignores the URI.
-			return item != null && item.ID == ID;
+			// This interface equality compares the URI, as the hash code does.
+			return item != null && item.URI == URI;
 		}
 		public override int GetHashCode() {
-			// The hash code uses URI while interface equality uses ID, so two entities with the
-			// same ID but different URIs hash differently.
 			return URI != null ? URI.GetHashCode() : base.GetHashCode();
 		}
 		public EntityA Clone() {

@@ -387,8 +387,7 @@ namespace Domain
 		{
 			// Rough fixed estimate of the instance's footprint, independent of the actual string
 			// lengths.
-			long size = 65; // sizeof(this) aprox
-			return size;
+			return 65; // sizeof(this) aprox
 		}
 		
 		internal void __InternalPrepareInsert ()
@@ -455,7 +454,7 @@ namespace Domain
 			/// </summary>
 			public LinkedEntity Clone ()
 			{
-				var clone_result = new LinkedEntity {
+				return new LinkedEntity {
 					URI = URI,
 					ID = ID,
 					_dURI = _dURI,
@@ -477,7 +476,6 @@ namespace Domain
 					Target3Store = Target3Store,
 	Target3Id = Target3Id
 };
-				return clone_result;
 			}
 			/// <summary>
 			/// Compares keys, not loaded targets, so two objects pointing at the same URIs and IDs
@@ -588,8 +586,7 @@ namespace Domain
 		#region NEO generated
 		internal long _InternalGetSizeApproximation()
 		{
-			long size = 5; // sizeof(this) aprox
-			return size;
+			return 5; // sizeof(this) aprox
 		}
 		
 		internal void __InternalPrepareInsert ()
@@ -635,11 +632,10 @@ namespace Domain
 			/// </summary>
 			public SimpleEntity Clone ()
 			{
-				var clone_result = new SimpleEntity {
+				return new SimpleEntity {
 					URI = URI,
 					ID = ID
 };
-				return clone_result;
 			}
 			public bool Equals (SimpleEntity other)
 			{

@@ -97,7 +97,7 @@ public int ID
         public override string ToString()
         {
             // This produces the default type name, not the field values.
-            return string.Concat(base.ToString());
+            return base.ToString();
         }
         #endregion
 
@@ -121,9 +121,7 @@ public int ID
         internal long _InternalGetSizeApproximation()
         {
             // The size is a fixed estimate of 5 and does not depend on the field values.
-            long expando = 5;
-
-            return expando;
+            return 5;
         }
         internal void __InternalPrepareInsert()
         {
@@ -186,12 +184,11 @@ public int ID
             // The object initializer runs after the constructor, so the new GUID and temporary
             // number are overwritten by the copied values. Each clone still advances the counter
             // by one. __OriginalValue is not copied, so a clone has no original value.
-            var cloned = new DomainEntity
+            return new DomainEntity
             {
                 URI = this.URI,
                 ID = this.ID
             };
-            return cloned;
         }
 
         public bool Equals(DomainEntity other)

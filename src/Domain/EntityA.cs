@@ -30,8 +30,7 @@ namespace Domain {
 		}
 		internal long _InternalGetSizeApproximation() {
 			// For example, a 4-byte ID plus a 1-byte null flag gives 5.
-			long result = 5; // IDs = 4, isnull_flagBITSIZEMASK = 1
-			return result;
+			return 5; // IDs = 4, isnull_flagBITSIZEMASK = 1
 		}
 		internal void __InternalPrepareInsert() {
 		}
@@ -55,10 +54,9 @@ namespace Domain {
 		public EntityA Clone() {
 			// Setting ID in the initializer overwrites the temporary number taken by the field
 			// initializer, and a new GUID is still generated before URI is replaced.
-			var item = new EntityA{
+			return new EntityA{
 				URI	= URI,
 				ID	= ID};
-			return item;
 		}
 		public bool Equals(EntityA other) {
 			return (this as IEquatable<IEntity>).Equals(other) && other.URI == URI && other.ID == ID ;

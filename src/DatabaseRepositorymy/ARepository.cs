@@ -61,18 +61,18 @@ namespace DatabaseRepositorymy
 		#region Queryable Repository
 		public IQueryable<Domain.EntityA> Query<TCondition>(NGS.DomainPatterns.ISpecification<TCondition> specification)
 		{
-			if((((object)specification) != null) && (null == specification.IsSatisfied))	
+			if((specification != null) && (null == specification.IsSatisfied))	
 				throw new ArgumentException("Search predicate is not specified");
 
-			if((((object)specification) != null) && (!typeof(TCondition).IsAssignableFrom(typeof(Domain.EntityA))))	
+			if((specification != null) && (!typeof(TCondition).IsAssignableFrom(typeof(Domain.EntityA))))	
 				throw new ArgumentException("Specification is not compatible");
 
 			IQueryable<Domain.EntityA> data = new Queryable<Domain.EntityA>(new QueryExecutor(DatabaseQuery, this.Locator));
 
-			if((((object)specification) != null))  {
-				NGS.DomainPatterns.ISpecification<Domain.EntityA> filter = (((object)specification) as NGS.DomainPatterns.ISpecification<Domain.EntityA>);
+			if((specification != null))  {
+				NGS.DomainPatterns.ISpecification<Domain.EntityA> filter = (specification as NGS.DomainPatterns.ISpecification<Domain.EntityA>);
 
-				if(((object)filter) != null) {
+				if(filter != null) {
 					data = data.Where(filter.IsSatisfied); // filter data before select for optimization
 				} else {
 					data = data.Cast<TCondition>().Where(specification.IsSatisfied).Cast<Domain.EntityA>();
@@ -84,7 +84,7 @@ namespace DatabaseRepositorymy
 
 		public Domain.EntityA[] Search<TCondition>(NGS.DomainPatterns.ISpecification<TCondition> specification, int? limit, int? offset)
 		{
-			if((((object)specification) != null) && (null == specification.IsSatisfied))	
+			if((specification != null) && (null == specification.IsSatisfied))	
 				throw new ArgumentException("Search predicate is not specified");
 
 			List<Domain.EntityA> result = new List<Domain.EntityA>();
@@ -117,9 +117,7 @@ namespace DatabaseRepositorymy
 			NGS.DatabasePersistence.DatabaseQueryHelper.Execute(DatabaseQuery, 
 				"SELECT r FROM \"my\".\"A_entity\" r WHERE r.\"ID\" IN (" + uriFilter + ")", 
 				dr => {
-					var canBeNull = dr.GetValue(0) as System.IO.TextReader ?? new System.IO.StringReader(dr.GetValue(0) as string);
-
-					using(System.IO.TextReader reader = canBeNull) {
+					using(System.IO.TextReader reader = dr.GetValue(0) as System.IO.TextReader ?? new System.IO.StringReader(dr.GetValue(0) as string)) {
 						result.Add( _DatabaseCommon.Factorymy_A.AConverter.CreateFromRecord(reader, 0, Locator) );
 					}
 				} );

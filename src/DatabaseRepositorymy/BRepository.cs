@@ -95,7 +95,7 @@ namespace DatabaseRepositorymy
 							// Matching specifications filter directly; others go through Cast to
 							// TCondition and back so the predicate sees the type it was written
 							// for.
-							queryable = queryable.Where(((ISpecification<Domain.LinkedEntity>)specification).IsSatisfied);
+							queryable = queryable.Where(conditionIsTResult.IsSatisfied);
 						}
 						else
 						{
@@ -135,9 +135,7 @@ namespace DatabaseRepositorymy
 					result.AddRange(queryable);
 				}
 
-				var __result = result.ToArray();
-
-				return __result;
+				return result.ToArray();
 			}
 
 			#endregion
@@ -170,9 +168,7 @@ namespace DatabaseRepositorymy
 				});
 
 
-				var __result = result.ToArray();
-
-				return __result;
+				return result.ToArray();
 			}
 
 

@@ -65,20 +65,20 @@ namespace DatabaseRepositorymy
 		{
 			// A null specification is allowed and means no filter. A non-null one must carry a
 			// predicate.
-			if((((object)specification) != null) && (null == specification.IsSatisfied))	
+			if((specification != null) && (null == specification.IsSatisfied))	
 				throw new ArgumentException("Search predicate is not specified");
 
-			if((((object)specification) != null) && (!typeof(TCondition).IsAssignableFrom(typeof(Domain.SimpleEntity))))	
+			if((specification != null) && (!typeof(TCondition).IsAssignableFrom(typeof(Domain.SimpleEntity))))	
 				throw new ArgumentException("Specification is not compatible");
 
 			IQueryable<Domain.SimpleEntity> data = new Queryable<Domain.SimpleEntity>(new QueryExecutor(DatabaseQuery, this.Locator));
 
-			if((((object)specification) != null))  {
+			if((specification != null))  {
 				// When TCondition is SimpleEntity itself, the predicate applies directly.
 				// Otherwise the sequence is cast to TCondition, filtered, and cast back.
-				NGS.DomainPatterns.ISpecification<Domain.SimpleEntity> filter = (((object)specification) as NGS.DomainPatterns.ISpecification<Domain.SimpleEntity>);
+				NGS.DomainPatterns.ISpecification<Domain.SimpleEntity> filter = (specification as NGS.DomainPatterns.ISpecification<Domain.SimpleEntity>);
 
-				if(((object)filter) != null) {
+				if(filter != null) {
 					data = data.Where(filter.IsSatisfied); // filter data before select for optimization
 				} else {
 					data = data.Cast<TCondition>().Where(specification.IsSatisfied).Cast<Domain.SimpleEntity>();
@@ -90,7 +90,7 @@ namespace DatabaseRepositorymy
 
 		public Domain.SimpleEntity[] Search<TCondition>(NGS.DomainPatterns.ISpecification<TCondition> specification, int? limit, int? offset)
 		{
-			if((((object)specification) != null) && (null == specification.IsSatisfied))	
+			if((specification != null) && (null == specification.IsSatisfied))	
 				throw new ArgumentException("Search predicate is not specified");
 
 			List<Domain.SimpleEntity> result = new List<Domain.SimpleEntity>();
@@ -129,9 +129,7 @@ namespace DatabaseRepositorymy
 				dr => {
 					// The provider may return the record column as a reader or as a string, so
 					// both are wrapped as a TextReader for the converter.
-					var canBeNull = dr.GetValue(0) as System.IO.TextReader ?? new System.IO.StringReader(dr.GetValue(0) as string);
-
-					using(System.IO.TextReader reader = canBeNull) {
+					using(System.IO.TextReader reader = dr.GetValue(0) as System.IO.TextReader ?? new System.IO.StringReader(dr.GetValue(0) as string)) {
 						result.Add( _DatabaseCommon.Factorymy_C.CConverter.CreateFromRecord(reader, 0, Locator) );
 					}
 				} );

@@ -93,8 +93,7 @@ namespace DatabaseRepositorymy
                 resultList.AddRange(query);
             }
 
-            var result = resultList.ToArray();
-            return result;
+            return resultList.ToArray();
         }
 		public Domain.DomainEntity[] Find(IEnumerable<string> uris)
 		{

@@ -16,7 +16,6 @@ namespace _DatabaseConfiguration
         /// </summary>
         internal static void Initialize(DataTable columnsInfo)
         {
-            var typeRow = default(DataRow);
             AConverter.InitializeProperties(columnsInfo);
             _DatabaseCommon.Factorymy_C.CConverter.InitializeProperties(columnsInfo);
             _DatabaseCommon.Factorymy_D.DConverter.InitializeProperties(columnsInfo);

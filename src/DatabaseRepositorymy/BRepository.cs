@@ -363,33 +363,33 @@ namespace DatabaseRepositorymy
 			Domain.LinkedEntity[] IAggregateRootRepository<Domain.LinkedEntity>.Update(string[] uris, Action<Domain.LinkedEntity[]> change)
 			{
 
-				var first = this.Find(uris);
+				var records = this.Find(uris);
 				// A missing or duplicate URI makes the counts differ; the message lists all
 				// requested URIs, not just the missing ones.
-				if(first.Length != uris.Length) throw new ArgumentException("Can't find my.B with uri: " + String.Join(", ", uris));
+				if(records.Length != uris.Length) throw new ArgumentException("Can't find my.B with uri: " + String.Join(", ", uris));
 
 				if(change != null)
 				{
 					// Clones taken before the change serve as old values, keyed by URI before the
 					// callback runs, so the lookup below needs each URI to stay unchanged.
-					var originals = first.Select(it => it.Clone()).ToDictionary(it => it.URI);
+					var originals = records.Select(it => it.Clone()).ToDictionary(it => it.URI);
 
-					change(first);
+					change(records);
 					
 					// Records left equal to their clone are dropped by Persist and produce no
 					// notice.
-					Persist(null, first.Select(it => new KeyValuePair<Domain.LinkedEntity, Domain.LinkedEntity>(originals[it.URI], it)).ToList(), null);
+					Persist(null, records.Select(it => new KeyValuePair<Domain.LinkedEntity, Domain.LinkedEntity>(originals[it.URI], it)).ToList(), null);
 				}
 				
-				return first;
+				return records;
 			}
 
 			void IAggregateRootRepository<Domain.LinkedEntity>.Delete(string[] uris)
 			{
-				var first = this.Find(uris);
-				if(first.Length != uris.Length) throw new ArgumentException("Can't find my.B with uri: " + String.Join(", ", uris));
+				var records = this.Find(uris);
+				if(records.Length != uris.Length) throw new ArgumentException("Can't find my.B with uri: " + String.Join(", ", uris));
 				
-				Persist(null, null, first);
+				Persist(null, null, records);
 			}
 			#endregion
 			

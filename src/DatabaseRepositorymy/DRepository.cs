@@ -62,9 +62,9 @@ namespace DatabaseRepositorymy
             IQueryable<Domain.DomainEntity> query = new Queryable<Domain.DomainEntity>(new QueryExecutor(DatabaseQuery, Locator));
 		    bool found = false;
             if((found == false) && (specification != null)) {
-                ISpecification<Domain.DomainEntity> specForComplied = specification as ISpecification<Domain.DomainEntity>;
-                if (specForComplied != null) {
-                    query = query.Where(specForComplied.IsSatisfied);
+                ISpecification<Domain.DomainEntity> filter = specification as ISpecification<Domain.DomainEntity>;
+                if (filter != null) {
+                    query = query.Where(filter.IsSatisfied);
                 } else {
                     // A specification typed on a base type is applied by casting to TCondition and
                     // back, so its predicate runs against the same rows.
@@ -110,8 +110,8 @@ namespace DatabaseRepositorymy
 				(dr) => {
 				// The record column can arrive as a TextReader or as a string; both are read
 				// through one reader for the converter.
-				Object dummyfirstColumn = dr.GetValue(0);
-				using (var reader = (dummyfirstColumn as TextReader) ?? new StringReader(dummyfirstColumn as String)) {
+				Object firstColumn = dr.GetValue(0);
+				using (var reader = (firstColumn as TextReader) ?? new StringReader(firstColumn as String)) {
 					result.Add( DConverter.CreateFromRecord(reader, 0, Locator) );
 				}
 				} );
@@ -198,21 +198,21 @@ namespace DatabaseRepositorymy
 		/// </summary>
 		private void _InternalDoPersist(Domain.DomainEntity[] insertedData, List<KeyValuePair<Domain.DomainEntity, Domain.DomainEntity>> updatedData, Domain.DomainEntity[] deletedData) {
 
-			using(var storage = ChunkedMemoryStream.Create()) {
-				var out_stream = storage.GetWriter();
-				out_stream.Write("SELECT \"my\".\"persist_D\"(");
-				PostgresTypedArray.ToArray(out_stream, insertedData, DConverter.CreateTupleFrom);
-				out_stream.Write("::\"my\".\"D_entity\"[],");
-				PostgresTypedArray.ToArray(out_stream, updatedData.Select(it => it.Key), DConverter.CreateTupleFrom);
-				out_stream.Write("::\"my\".\"D_entity\"[],");
-				PostgresTypedArray.ToArray(out_stream, updatedData.Select(it => it.Value), DConverter.CreateTupleFrom);
-				out_stream.Write("::\"my\".\"D_entity\"[],");
-				PostgresTypedArray.ToArray(out_stream, deletedData, DConverter.CreateTupleFrom);
-				out_stream.Write("::\"my\".\"D_entity\"[]");
-				out_stream.Write(")");
-				out_stream.Flush();
-				storage.Position = 0;
-				Npgsql.NpgsqlCommand databaseCommand = new Npgsql.NpgsqlCommand(storage);
+			using(var stream = ChunkedMemoryStream.Create()) {
+				var writer = stream.GetWriter();
+				writer.Write("SELECT \"my\".\"persist_D\"(");
+				PostgresTypedArray.ToArray(writer, insertedData, DConverter.CreateTupleFrom);
+				writer.Write("::\"my\".\"D_entity\"[],");
+				PostgresTypedArray.ToArray(writer, updatedData.Select(it => it.Key), DConverter.CreateTupleFrom);
+				writer.Write("::\"my\".\"D_entity\"[],");
+				PostgresTypedArray.ToArray(writer, updatedData.Select(it => it.Value), DConverter.CreateTupleFrom);
+				writer.Write("::\"my\".\"D_entity\"[],");
+				PostgresTypedArray.ToArray(writer, deletedData, DConverter.CreateTupleFrom);
+				writer.Write("::\"my\".\"D_entity\"[]");
+				writer.Write(")");
+				writer.Flush();
+				stream.Position = 0;
+				Npgsql.NpgsqlCommand databaseCommand = new Npgsql.NpgsqlCommand(stream);
 				DatabaseQuery.Execute(databaseCommand);
 			}
 		}
